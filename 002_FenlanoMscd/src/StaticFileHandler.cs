@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Web;
+
+using NLog;
+
+using Yahoo.Yui.Compressor;
+
+namespace Fenlano.Mscd {
+    public class StaticFileHandler : IHttpAsyncHandler {
+        private const string Mime_CSS = "text/css";
+        private const string Mime_JS = "application/x-javascript";
+        private const string StaticFileHandlerTypeName = "Fenlano.Mscd.StaticFileHandler";
+        private static Logger logger;
+
+        static StaticFileHandler() {
+            logger = LogManager.GetCurrentClassLogger();
+            HandlerConfig.Configure();
+        }
+
+        public virtual IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback cb, object state) {
+            bool trGz = false;
+            var response = context.Response;
+            var request = context.Request;
+            // Output is unbuffered so streamed files go straight to the client.
+            response.Buffer = false;
+            response.BufferOutput = false;
+            try {
+                HandlerHelper.EnsureProperRequest(request);
+                var package = HandlerHelper.TryGetPackage(context);
+                DateTime? ifModSince = HandlerHelper.GetModifiedSinceHeaderValue(context);
+                var path = request.PhysicalPath;
+                // The version marker runs from the last "_v" up to the last dot, so "site_v12.css"
+                // becomes "site.css"; trGz marks the request as versioned for the header helpers.
+                var trIndex = path.LastIndexOf("_v", StringComparison.OrdinalIgnoreCase);
+                if (trIndex > -1) {
+                    var trDotIndex = path.LastIndexOf('.');
+                    if (trDotIndex > -1) {
+                        path = path.Remove(trIndex, trDotIndex - trIndex);
+                        trGz = true;
+                    }
+                }
+                var cacheKey = StaticFileHandlerTypeName + path;
+                if (package != null) {
+                    package.GroupName = Path.GetFileNameWithoutExtension(path).TrimEnd('.');
+                    // With an empty extension the path keeps a trailing dot, which the
+                    // Directory.Exists check below is run against.
+                    path = Path.ChangeExtension(path, String.Empty);
+                    var packContent = HandlerHelper.GetPackageContent(context, package, cacheKey, path);
+                    // When this returns true the not-modified answer is already set and no content
+                    // is written.
+                    if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, packContent.LastModifiedUtc, trGz)) {
+                        if (Directory.Exists(path)) {
+                            var di = new DirectoryInfo(path);
+                            // Sub-second ticks are dropped so the stamp matches the whole-second
+                            // precision of If-Modified-Since; "12:00:05.7" becomes "12:00:05".
+                            packContent.LastModifiedUtc = new DateTime(
+                                di.LastWriteTimeUtc.Ticks - (di.LastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond),
+                                di.LastWriteTimeUtc.Kind);
+                            HandlerHelper.WriteContent(context, packContent, HandlerHelper.GetCompressionMode(request),
+                                package.Type == PackageType.Style ? Mime_CSS : Mime_JS, trGz);
+                        }
+                        else {
+                            throw new HttpException(404, request.FilePath + " Not Found");
+                        }
+                    }
+                    response.OutputStream.Flush();
+                }
+                else {
+                    if (File.Exists(path)) {
+                        var fi = new FileInfo(path);
+                        var lmUtc = new DateTime(
+                            fi.LastWriteTimeUtc.Ticks - (fi.LastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond), fi.LastWriteTimeUtc.Kind);
+                        if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, lmUtc, trGz)) {
+                            var extr = fi.Extension.ToUpperInvariant();
+                            if (HandlerHelper.IsKnownFile(extr)) {
+                                var resType = HandlerHelper.GetCompressionFromExtension(context.Request, extr);
+                                var resContent = HandlerHelper.GetResourceContent(context, cacheKey, path, resType, lmUtc);
+                                HandlerHelper.WriteContent(context, resContent, resType, MimeMapping.GetMimeMapping(path), trGz);
+                            }
+                            else {
+                                HandlerHelper.ProduceResponseHeader(context.Response, Convert.ToInt32(fi.Length), ResponseCompressionType.None,
+                                    lmUtc, MimeMapping.GetMimeMapping(path), trGz);
+                                // Unknown types are streamed as-is, uncompressed and uncached,
+                                // with the length taken from the file size.
+                                response.TransmitFile(path);
+                            }
+                        }
+                    }
+                    else {
+                        throw new HttpException(404, request.FilePath + " Not Found");
+                    }
+                }
+                // All work is done synchronously, so the result is returned already completed.
+                return new HttpAsyncResult(cb, state, true, null, null);
+            }
+            catch (Exception ex) {
+                logger.Error("{0}\r\n{1}", ex.Message, ex.StackTrace);
+                if (ex is HttpException) {
+                    throw;
+                }
+                return new HttpAsyncResult(cb, state, true, null, ex);
+            }
+        }
+
+        public virtual void EndProcessRequest(IAsyncResult result) { }
+        public bool IsReusable { get { return true; } }
+        /// <summary>
+        /// Only the async path is supported.
+        /// </summary>
+        public void ProcessRequest(HttpContext context) { throw new NotSupportedException(); }
+    }
+}
