@@ -43,14 +43,14 @@ namespace Fenlano.Mscd {
                 var cacheKey = StaticFileHandlerTypeName + path;
                 if (package != null) {
                     package.GroupName = Path.GetFileNameWithoutExtension(path).TrimEnd('.');
-                    // With an empty extension the path keeps a trailing dot, which the
-                    // Directory.Exists check below is run against.
-                    path = Path.ChangeExtension(path, String.Empty);
-                    var packContent = HandlerHelper.GetPackageContent(context, package, cacheKey, path);
-                    // When this returns true the not-modified answer is already set and no content
-                    // is written.
-                    if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, packContent.LastModifiedUtc, trGz)) {
-                        if (Directory.Exists(path)) {
+                    // The extension is dropped whole, so "scripts/main.js" names the folder
+                    // "scripts/main" that the Directory.Exists check below is run against.
+                    path = Path.ChangeExtension(path, null);
+                    if (Directory.Exists(path)) {
+                        var packContent = HandlerHelper.GetPackageContent(context, package, cacheKey, path);
+                        // When this returns true the not-modified answer is already set and no content
+                        // is written.
+                        if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, packContent.LastModifiedUtc, trGz)) {
                             var di = new DirectoryInfo(path);
                             // Sub-second ticks are dropped so the stamp matches the whole-second
                             // precision of If-Modified-Since; "12:00:05.7" becomes "12:00:05".
@@ -60,9 +60,9 @@ namespace Fenlano.Mscd {
                             HandlerHelper.WriteContent(context, packContent, HandlerHelper.GetCompressionMode(request),
                                 package.Type == PackageType.Style ? Mime_CSS : Mime_JS, trGz);
                         }
-                        else {
-                            throw new HttpException(404, request.FilePath + " Not Found");
-                        }
+                    }
+                    else {
+                        throw new HttpException(404, request.FilePath + " Not Found");
                     }
                     response.OutputStream.Flush();
                 }
@@ -103,7 +103,7 @@ namespace Fenlano.Mscd {
             }
         }
 
-        public virtual void EndProcessRequest(IAsyncResult result) { }
+        public virtual void EndProcessRequest(IAsyncResult result) { ((HttpAsyncResult)result).End(); }
         public bool IsReusable { get { return true; } }
         /// <summary>
         /// Only the async path is supported.
