@@ -1,0 +1,1 @@
+var keptAsIs = true;   // shipped minified already, so bundled as it is
