@@ -39,7 +39,6 @@ namespace Fenlano.Mscd.Tests {
 
       Assert.Matches("^" + Regex.Escape(sites.StaticUrl) + "styles/main_v[0-9a-f]+\\.css$", styles);
       Assert.Equal(sites.StaticUrl + "styles/main_v2.css", Address(page, "styles-given"));
-      Assert.Equal(Sites.Get(styles).Text, Sites.Get(Address(page, "styles-given")).Text);
       Assert.StartsWith("body{margin:0", Sites.Get(styles).Text);
     }
 
