@@ -15,6 +15,13 @@ internal class MinifiedControlsHelper
         @"/\*.+?\*/", RegexOptions.Compiled | RegexOptions.Singleline);
     private static readonly Regex removeWhitespaceBetweenTags = new Regex(@">\s+<", RegexOptions.Compiled);
     private static readonly Regex removeLinebreaks = new Regex(@"\n\s+", RegexOptions.Compiled);
+    // A string literal on one line, in double, single or back quotes.
+    private const string stringLiteral = @"""(?:[^""\\\r\n]|\\.)*""|'(?:[^'\\\r\n]|\\.)*'|`(?:[^`\\\r\n]|\\.)*`";
+    // A "//" comment after code, found by passing over escapes, string literals, one-line block
+    // comments and any "/" or "*" that starts or ends no comment; a line that ends a block comment
+    // keeps it.
+    private static readonly Regex stripTrailingLineComment = new Regex(
+        @"^((?:\\.|[^""'`/*\\]|" + stringLiteral + @"|/\*.*?\*/|/(?![/*])|\*(?!/))*)//(?!.*\*/).*$", RegexOptions.Compiled);
 
     /// <summary>
     /// Any content type without a case below comes back unchanged.
@@ -39,17 +46,18 @@ internal class MinifiedControlsHelper
         // Runs of whitespace between tags become one space rather than nothing, so text split
         // across tags keeps its word break.
         input = removeWhitespaceBetweenTags.Replace(input, "> <");
-        // Only whitespace that follows a newline is dropped; spaces inside a line stay as they
-        // are.
-        input = removeLinebreaks.Replace(input, string.Empty);
+        // A newline and the whitespace after it become one space, so text that goes on on the next
+        // line keeps its word break; spaces inside a line stay as they are.
+        input = removeLinebreaks.Replace(input, " ");
 
         return input;
     }
 
     private static string MinifyStylesheet(string input) {
 
-        // Drops a tag name written directly before an id, so "div#menu" becomes "#menu".
-        string result = Regex.Replace (input, @"[a-zA-Z]+#", "#");
+        // Drops a tag name written directly before an id, so "div#menu" becomes "#menu"; letters
+        // after a dot, dash or slash, as in ".nav#top" or "icons.svg#home", stay.
+        string result = Regex.Replace (input, @"(?<![\w./-])[a-zA-Z]+#", "#");
         result = Regex.Replace (result, @"[\n\r]+\s*", string.Empty);
         result = Regex.Replace (result, @"\s+", " ");
         // Spaces beside punctuation are removed only after every whitespace run has been cut to
@@ -75,9 +83,10 @@ internal class MinifiedControlsHelper
 
         foreach (var line in bodyLines)
         {
-            string trimLine = line.Trim();
+            string trimLine = stripTrailingLineComment.Replace(line, "$1").Trim();
             // A line whose trimmed text starts with "//" is dropped as a comment; a trailing "//"
-            // comment after code on the same line stays.
+            // comment after code on the same line was cut off above, so that no later step joins
+            // the next line into it.
             if (trimLine.Length > 0 && !trimLine.StartsWith("//"))
             {
                 sbx.AppendLine(trimLine.Trim());
@@ -93,11 +102,11 @@ internal class MinifiedControlsHelper
 	    body = Regex.Replace(body, @"^\s*", string.Empty, RegexOptions.Compiled | RegexOptions.Multiline);
 	    // remove whitespace and new-lines from blocks of code
 	    body = Regex.Replace (body, @"\s*[\r\n]", "\r\n", RegexOptions.Compiled | RegexOptions.ECMAScript);
-	    // Whitespace around braces, commas and semicolons is dropped, including whitespace inside
-	    // string literals.
-	    body = Regex.Replace(body, @"\s*{\s*", @"{", RegexOptions.Compiled | RegexOptions.ECMAScript);
-	    body = Regex.Replace(body, @"\s*,\s*", @",", RegexOptions.Compiled | RegexOptions.ECMAScript);
-	    body = Regex.Replace(body, @"\s*;\s*", @";", RegexOptions.Compiled | RegexOptions.ECMAScript);
+	    // Whitespace around braces, commas and semicolons is dropped, except inside string
+	    // literals.
+	    body = ReplaceOutsideStrings(body, @"\s*{\s*", @"{", RegexOptions.Compiled | RegexOptions.ECMAScript);
+	    body = ReplaceOutsideStrings(body, @"\s*,\s*", @",", RegexOptions.Compiled | RegexOptions.ECMAScript);
+	    body = ReplaceOutsideStrings(body, @"\s*;\s*", @";", RegexOptions.Compiled | RegexOptions.ECMAScript);
 
 	    // join a reserved word standing alone on its line with the following line
 	    body = Regex.Replace (body, @"\n(?<=\b(abstract|boolean|break|byte|case|catch|char|class|const|continue|default|delete|do|double|else|extends|false|final|finally|float|for|function|goto|if|implements|import|in|instanceof|int|interface|long|native|new|null|package|private|protected|public|return|short|static|super|switch|synchronized|this|throw|throws|transient|true|try|typeof|var|void|while|with)\n)", " ", RegexOptions.Compiled | RegexOptions.ECMAScript);
@@ -111,20 +120,21 @@ internal class MinifiedControlsHelper
 	    body = Regex.Replace (body, @"([^+-][+-])\n", "$1");
 	    // +
 	    // minus surrounding whitespace
-	    body = Regex.Replace (body, @"([^+]) ?(\+)", "$1$2");
+	    body = ReplaceOutsideStrings(body, @"([^+]) ?(\+)", "$1$2", RegexOptions.None);
 	    // Together with the line above this drops one space on either side of a single "+", but
 	    // never between two "+" signs, so "a + +b" keeps its meaning.
-	    body = Regex.Replace (body, @"(\+) ?([^+])", "$1$2");
+	    body = ReplaceOutsideStrings(body, @"(\+) ?([^+])", "$1$2", RegexOptions.None);
 	    // -
 	    // minus surrounding whitespace
-	    body = Regex.Replace (body, @"([^-]) ?(\-)", "$1$2");
+	    body = ReplaceOutsideStrings(body, @"([^-]) ?(\-)", "$1$2", RegexOptions.None);
 	    // Same rule for "-": one space on either side is dropped, but never between two "-" signs.
-	    body = Regex.Replace (body, @"(\-) ?([^-])", "$1$2");
+	    body = ReplaceOutsideStrings(body, @"(\-) ?([^-])", "$1$2", RegexOptions.None);
 
 	    // remove unnecessary new-lines
 	    body = Regex.Replace (body, @"\n([{}()[\],<>/*%&|^!~?:=.;+-])", "$1");
-	    // Removes at most one whitespace character on either side of an operator or bracket.
-	    body = Regex.Replace (body, @"[ \f\r\t\v]?([\n\xFE\xFF/{}[\];,<>*%&|^!~?:=])[\f\r\t\v]?", "$1");
+	    // Removes at most one whitespace character on either side of an operator or bracket, outside
+	    // string literals.
+	    body = ReplaceOutsideStrings (body, @"[ \f\r\t\v]?([\n\xFE\xFF/{}[\];,<>*%&|^!~?:=])[\f\r\t\v]?", "$1", RegexOptions.None);
 
 	    // remove unnecessary new-line before mutliple statements of simple or block if, while, for control statements that have no braces
 	    body = Regex.Replace(body, @"(\W(if|while|for)\([^{]*?\))\n", "$1");
@@ -143,6 +153,14 @@ internal class MinifiedControlsHelper
         return body;
     }
 
+    /// <summary>
+    /// Replaces the pattern everywhere but inside string literals, which are kept as they are.
+    /// </summary>
+    private static string ReplaceOutsideStrings(string input, string pattern, string replacement, RegexOptions options)
+    {
+        return Regex.Replace(input, "(?<literal>" + stringLiteral + ")|(?:" + pattern + ")",
+            m => m.Groups["literal"].Success ? m.Value : m.Result(replacement), options);
+    }
 
 }
 }

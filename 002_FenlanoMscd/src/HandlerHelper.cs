@@ -82,9 +82,10 @@ namespace Fenlano.Mscd {
         DirectoryInfo fi = new DirectoryInfo(physicalFilePath);
         // Cuts the time down to whole seconds, because HTTP dates carry no fractions. For example,
         // 10:15:42.730 becomes 10:15:42. Without this, an echoed If-Modified-Since would always be
-        // earlier than the stored time, and no 304 would be sent. The directory's own write time
-        // is used, not that of the files in it.
-        DateTime maxLastWriteTimeUtc = new DateTime(fi.LastWriteTimeUtc.Ticks - fi.LastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond, fi.LastWriteTimeUtc.Kind);
+        // earlier than the stored time, and no 304 would be sent. The latest write time of the
+        // directory and of the files in it is used, so a file edited in place moves it too.
+        DateTime lastWriteTimeUtc = files.Select(File.GetLastWriteTimeUtc).Concat(new[] { fi.LastWriteTimeUtc }).Max();
+        DateTime maxLastWriteTimeUtc = new DateTime(lastWriteTimeUtc.Ticks - lastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond, lastWriteTimeUtc.Kind);
         result = new CacheContent(HandlerConfig.FilesEncoding.GetBytes(sb.ToString()), maxLastWriteTimeUtc);
         sb = null;
         context.Cache.Insert(cacheKey, result, new CacheDependency(physicalFilePath), DateTime.Now.Add(HandlerConfig.DefaultCacheDuration), Cache.NoSlidingExpiration);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Web;
 
 using NLog;
@@ -30,12 +31,14 @@ namespace Fenlano.Mscd {
                 var package = HandlerHelper.TryGetPackage(context);
                 DateTime? ifModSince = HandlerHelper.GetModifiedSinceHeaderValue(context);
                 var path = request.PhysicalPath;
-                // The version marker runs from the last "_v" up to the last dot, so "site_v12.css"
-                // becomes "site.css"; trGz marks the request as versioned for the header helpers.
+                // The version marker runs from the last "_v" of the file name up to a later last dot,
+                // so "site_v12.css" becomes "site.css"; a file or package folder that exists under the
+                // name asked for is served as it is. trGz marks the request as versioned for the
+                // header helpers.
                 var trIndex = path.LastIndexOf("_v", StringComparison.OrdinalIgnoreCase);
-                if (trIndex > -1) {
+                if (trIndex > path.LastIndexOf(Path.DirectorySeparatorChar) && !File.Exists(path) && !Directory.Exists(Path.ChangeExtension(path, null))) {
                     var trDotIndex = path.LastIndexOf('.');
-                    if (trDotIndex > -1) {
+                    if (trDotIndex > trIndex) {
                         path = path.Remove(trIndex, trDotIndex - trIndex);
                         trGz = true;
                     }
@@ -52,11 +55,13 @@ namespace Fenlano.Mscd {
                         // is written.
                         if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, packContent.LastModifiedUtc, trGz)) {
                             var di = new DirectoryInfo(path);
-                            // Sub-second ticks are dropped so the stamp matches the whole-second
+                            // The latest write time of the folder and its files, as the bundle takes
+                            // it. Sub-second ticks are dropped so the stamp matches the whole-second
                             // precision of If-Modified-Since; "12:00:05.7" becomes "12:00:05".
+                            var lastWriteTimeUtc = di.GetFiles().Select(f => f.LastWriteTimeUtc).Concat(new[] { di.LastWriteTimeUtc }).Max();
                             packContent.LastModifiedUtc = new DateTime(
-                                di.LastWriteTimeUtc.Ticks - (di.LastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond),
-                                di.LastWriteTimeUtc.Kind);
+                                lastWriteTimeUtc.Ticks - (lastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond),
+                                lastWriteTimeUtc.Kind);
                             HandlerHelper.WriteContent(context, packContent, HandlerHelper.GetCompressionMode(request),
                                 package.Type == PackageType.Style ? Mime_CSS : Mime_JS, trGz);
                         }

@@ -67,6 +67,22 @@ namespace Fenlano.Mscd.Tests {
     }
 
     [Fact]
+    public void ContainersKeepWhatTheirContentMeans() {
+      File.WriteAllText(Path.Combine(sites.Folder, "site", "Minify.aspx"), "<%@ Page Language=\"C#\" %>\n"
+        + "<mscd:MinifiedContainer runat=\"server\"><script>\nvar title = document.title // the page's title\n"
+        + "    .toUpperCase();\nalert(\"Hello, world; {sure} - \" + title);\n</script></mscd:MinifiedContainer>\n"
+        + "<mscd:MinifiedContainer ContentType=\"Stylesheet\" runat=\"server\"><style>\n"
+        + "div#menu { background: url(icons.svg#home); }\n</style></mscd:MinifiedContainer>\n"
+        + "<mscd:MinifiedContainer ContentType=\"Other\" runat=\"server\"><p>A sentence that\n    goes on.</p></mscd:MinifiedContainer>");
+
+      string page = Sites.Get(sites.PageUrl.Replace("Default.aspx", "Minify.aspx")).Text;
+
+      Assert.Contains("var title= document.title\r.toUpperCase();alert(\"Hello, world; {sure} - \" +title);", page);
+      Assert.Contains("<style>#menu{background:url(icons.svg#home)}</style>", page);
+      Assert.Contains("<p>A sentence that goes on.</p>", page);
+    }
+
+    [Fact]
     public void DebugSiteWritesUnminifiedUnlessTestMinifyAndTildeTakesTheRequestHost() {
       using (var debug = new Sites(config => Regex.Replace(config.Replace("debug=\"false\"", "debug=\"true\""),
         "(MSCD.StaticSiteAddress\" value=\")[^\"]*", "$1~/"))) {

@@ -16,7 +16,6 @@ namespace Fenlano.Mscd.Tests {
   /// </summary>
   public sealed class Sites : IDisposable {
     public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
-    // No "_v" in the folder's name: the handler drops a version marker from the physical path.
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "mscd-" + Guid.NewGuid().ToString("N"));
     public readonly string StaticUrl, PageUrl;
     private readonly Process start;

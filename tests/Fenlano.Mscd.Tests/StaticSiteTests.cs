@@ -59,6 +59,24 @@ namespace Fenlano.Mscd.Tests {
     }
 
     [Fact]
+    public void PackageFileEditedInPlaceIsSentAgainSinceItsLastModified() {
+      Directory.CreateDirectory(sites.StaticFile("styles/edited"));
+      File.WriteAllText(sites.StaticFile("styles/edited/a.css"), "p { margin: 1px; }");
+      File.SetLastWriteTimeUtc(sites.StaticFile("styles/edited/a.css"), DateTime.UtcNow.AddHours(-1));
+      Directory.SetLastWriteTimeUtc(sites.StaticFile("styles/edited"), DateTime.UtcNow.AddHours(-1));
+      string modified = Sites.Get(sites.StaticUrl + "styles/edited_v1.css").Headers["Last-Modified"];
+
+      File.WriteAllText(sites.StaticFile("styles/edited/a.css"), "p { margin: 2px; }");
+      for (int tries = 0; !Sites.Get(sites.StaticUrl + "styles/edited_v1.css").Text.Contains("2px") && tries < 20; tries++) {
+        System.Threading.Thread.Sleep(250);
+      }
+      var answer = Sites.Get(sites.StaticUrl + "styles/edited_v1.css", r => r.IfModifiedSince = DateTime.Parse(modified));
+
+      Assert.Equal(200, answer.Status);
+      Assert.Equal("p{margin:2px}\n", answer.Text);
+    }
+
+    [Fact]
     public void IfModifiedSinceAtOrAfterTheFileAnswersNotModified() {
       DateTime modified = File.GetLastWriteTimeUtc(sites.StaticFile("images/logo.png"));
       modified = modified.AddTicks(-(modified.Ticks % TimeSpan.TicksPerSecond));
@@ -99,10 +117,21 @@ namespace Fenlano.Mscd.Tests {
       Assert.Equal(new byte[] { 0, 1, 2 }, answer.Body);
     }
 
+    [Fact]
+    public void UnversionedNamesHoldingTheVersionMarkerAreServedAsTheyAre() {
+      Directory.CreateDirectory(sites.StaticFile("nav_vertical"));
+      File.WriteAllText(sites.StaticFile("nav_vertical/menu.txt"), "menu");
+      File.WriteAllText(sites.StaticFile("clip_video.txt"), "clip");
+
+      Assert.Equal("menu", Sites.Get(sites.StaticUrl + "nav_vertical/menu.txt").Text);
+      Assert.Equal("clip", Sites.Get(sites.StaticUrl + "clip_video.txt").Text);
+    }
+
     [Theory]
     [InlineData("Default.aspx", 403)]
     [InlineData("old.asp", 403)]
     [InlineData("missing.txt", 404)]
+    [InlineData("missing.d_v2", 404)]
     [InlineData("scripts/missing_v1.js", 404)]
     [InlineData("styles/missing.css", 404)]
     public void ForbiddenAndMissingPathsAreRefused(string path, int status) {
