@@ -84,13 +84,20 @@ namespace Fenlano.Mscd {
         // 10:15:42.730 becomes 10:15:42. Without this, an echoed If-Modified-Since would always be
         // earlier than the stored time, and no 304 would be sent. The latest write time of the
         // directory and of the files in it is used, so a file edited in place moves it too.
-        DateTime lastWriteTimeUtc = files.Select(File.GetLastWriteTimeUtc).Concat(new[] { fi.LastWriteTimeUtc }).Max();
-        DateTime maxLastWriteTimeUtc = new DateTime(lastWriteTimeUtc.Ticks - lastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond, lastWriteTimeUtc.Kind);
+        DateTime maxLastWriteTimeUtc = GetPackageLastModifiedUtc(fi);
         result = new CacheContent(HandlerConfig.FilesEncoding.GetBytes(sb.ToString()), maxLastWriteTimeUtc);
         sb = null;
         context.Cache.Insert(cacheKey, result, new CacheDependency(physicalFilePath), DateTime.Now.Add(HandlerConfig.DefaultCacheDuration), Cache.NoSlidingExpiration);
       }
       return result;
+    }
+
+    /// <summary>
+    /// The latest write time of the directory and of the files in it, cut down to whole seconds.
+    /// </summary>
+    public static DateTime GetPackageLastModifiedUtc(DirectoryInfo directory) {
+      DateTime lastWriteTimeUtc = directory.GetFiles().Select(x => x.LastWriteTimeUtc).Concat(new[] { directory.LastWriteTimeUtc }).Max();
+      return new DateTime(lastWriteTimeUtc.Ticks - lastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond, lastWriteTimeUtc.Kind);
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Web;
 
 using NLog;
@@ -58,10 +57,7 @@ namespace Fenlano.Mscd {
                             // The latest write time of the folder and its files, as the bundle takes
                             // it. Sub-second ticks are dropped so the stamp matches the whole-second
                             // precision of If-Modified-Since; "12:00:05.7" becomes "12:00:05".
-                            var lastWriteTimeUtc = di.GetFiles().Select(f => f.LastWriteTimeUtc).Concat(new[] { di.LastWriteTimeUtc }).Max();
-                            packContent.LastModifiedUtc = new DateTime(
-                                lastWriteTimeUtc.Ticks - (lastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond),
-                                lastWriteTimeUtc.Kind);
+                            packContent.LastModifiedUtc = HandlerHelper.GetPackageLastModifiedUtc(di);
                             HandlerHelper.WriteContent(context, packContent, HandlerHelper.GetCompressionMode(request),
                                 package.Type == PackageType.Style ? Mime_CSS : Mime_JS, trGz);
                         }
