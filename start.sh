@@ -10,13 +10,13 @@ dir=${1:-$(mktemp -d)}; mkdir -p "$dir"; dir=$(cd "$dir" && pwd)
 static_port=${STATIC_PORT:-8081}; site_port=${SITE_PORT:-8080}
 static_fastcgi=${STATIC_FASTCGI_PORT:-9081}; site_fastcgi=${SITE_FASTCGI_PORT:-9080}
 
-for project in 001_FenlanoMscdClient 002_FenlanoMscd; do
+for project in Fenlano.Mscd.Client Fenlano.Mscd; do
   dotnet build "$here/$project" -nologo -v quiet >&2
 done
 cp -rn "$here/example/static" "$here/example/site" "$dir/"
 mkdir -p "$dir/static/bin" "$dir/site/bin" "$dir/nginx"
-cp "$here"/002_FenlanoMscd/bin/Debug/net48/*.dll "$dir/static/bin/"
-cp "$here"/001_FenlanoMscdClient/bin/Debug/net48/*.dll "$dir/site/bin/"
+cp "$here"/Fenlano.Mscd/bin/Debug/net48/*.dll "$dir/static/bin/"
+cp "$here"/Fenlano.Mscd.Client/bin/Debug/net48/*.dll "$dir/site/bin/"
 sed -i "s|@STATIC_DIR@|$dir/static|; s|@STATIC_ADDRESS@|http://127.0.0.1:$static_port/|" "$dir/site/Web.config"
 
 server() { # port, site folder, fastcgi port
