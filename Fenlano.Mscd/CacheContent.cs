@@ -12,7 +12,7 @@ namespace Fenlano.Mscd {
     public CacheContent(byte[] content, DateTime lastModifiedUtc) {
       Content = content;
       LastModifiedUtc = lastModifiedUtc;
-      CompressDefalteContent();
+      CompressDeflateContent();
       CompressGZipContent();
     }
 
@@ -24,11 +24,11 @@ namespace Fenlano.Mscd {
         
     public DateTime LastModifiedUtc { get; set; }
    
-    private void CompressDefalteContent() {
+    private void CompressDeflateContent() {
       using (var ms = new MemoryStream()) {
-        using (DeflateStream diffUpdateStream = new DeflateStream(ms, CompressionMode.Compress)) {
-          diffUpdateStream.Write(Content, 0, Content.Length);
-          diffUpdateStream.Close();
+        using (DeflateStream deflateStream = new DeflateStream(ms, CompressionMode.Compress)) {
+          deflateStream.Write(Content, 0, Content.Length);
+          deflateStream.Close();
           // The stream is closed before ToArray so the final compressed block is flushed. Reading
           // earlier gives truncated data.
           Deflate = ms.ToArray();
@@ -39,9 +39,9 @@ namespace Fenlano.Mscd {
 
     private void CompressGZipContent() {
       using (var ms = new MemoryStream()) {
-        using (GZipStream diffUpdateStream = new GZipStream(ms, CompressionMode.Compress)) {
-          diffUpdateStream.Write(Content, 0, Content.Length);
-          diffUpdateStream.Close();
+        using (GZipStream gzipStream = new GZipStream(ms, CompressionMode.Compress)) {
+          gzipStream.Write(Content, 0, Content.Length);
+          gzipStream.Close();
           GZip = ms.ToArray();
         }
       }

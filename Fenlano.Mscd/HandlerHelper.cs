@@ -79,14 +79,13 @@ namespace Fenlano.Mscd {
           }
         }
 
-        DirectoryInfo fi = new DirectoryInfo(physicalFilePath);
+        DirectoryInfo di = new DirectoryInfo(physicalFilePath);
         // Cuts the time down to whole seconds, because HTTP dates carry no fractions. For example,
         // 10:15:42.730 becomes 10:15:42. Without this, an echoed If-Modified-Since would always be
         // earlier than the stored time, and no 304 would be sent. The latest write time of the
         // directory and of the files in it is used, so a file edited in place moves it too.
-        DateTime maxLastWriteTimeUtc = GetPackageLastModifiedUtc(fi);
+        DateTime maxLastWriteTimeUtc = GetPackageLastModifiedUtc(di);
         result = new CacheContent(HandlerConfig.FilesEncoding.GetBytes(sb.ToString()), maxLastWriteTimeUtc);
-        sb = null;
         context.Cache.Insert(cacheKey, result, new CacheDependency(physicalFilePath), DateTime.Now.Add(HandlerConfig.DefaultCacheDuration), Cache.NoSlidingExpiration);
       }
       return result;

@@ -19,7 +19,7 @@ namespace Fenlano.Mscd {
         }
 
         public virtual IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback cb, object state) {
-            bool trGz = false;
+            bool isVersioned = false;
             var response = context.Response;
             var request = context.Request;
             // Output is unbuffered so streamed files go straight to the client.
@@ -32,14 +32,14 @@ namespace Fenlano.Mscd {
                 var path = request.PhysicalPath;
                 // The version marker runs from the last "_v" of the file name up to a later last dot,
                 // so "site_v12.css" becomes "site.css"; a file or package folder that exists under the
-                // name asked for is served as it is. trGz marks the request as versioned for the
-                // header helpers.
-                var trIndex = path.LastIndexOf("_v", StringComparison.OrdinalIgnoreCase);
-                if (trIndex > path.LastIndexOf(Path.DirectorySeparatorChar) && !File.Exists(path) && !Directory.Exists(Path.ChangeExtension(path, null))) {
-                    var trDotIndex = path.LastIndexOf('.');
-                    if (trDotIndex > trIndex) {
-                        path = path.Remove(trIndex, trDotIndex - trIndex);
-                        trGz = true;
+                // name asked for is served as it is. Only a versioned request gets the expiry
+                // headers.
+                var versionIndex = path.LastIndexOf("_v", StringComparison.OrdinalIgnoreCase);
+                if (versionIndex > path.LastIndexOf(Path.DirectorySeparatorChar) && !File.Exists(path) && !Directory.Exists(Path.ChangeExtension(path, null))) {
+                    var extensionIndex = path.LastIndexOf('.');
+                    if (extensionIndex > versionIndex) {
+                        path = path.Remove(versionIndex, extensionIndex - versionIndex);
+                        isVersioned = true;
                     }
                 }
                 var cacheKey = StaticFileHandlerTypeName + path;
@@ -49,17 +49,17 @@ namespace Fenlano.Mscd {
                     // "scripts/main" that the Directory.Exists check below is run against.
                     path = Path.ChangeExtension(path, null);
                     if (Directory.Exists(path)) {
-                        var packContent = HandlerHelper.GetPackageContent(context, package, cacheKey, path);
+                        var packageContent = HandlerHelper.GetPackageContent(context, package, cacheKey, path);
                         // When this returns true the not-modified answer is already set and no content
                         // is written.
-                        if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, packContent.LastModifiedUtc, trGz)) {
+                        if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, packageContent.LastModifiedUtc, isVersioned)) {
                             var di = new DirectoryInfo(path);
                             // The latest write time of the folder and its files, as the bundle takes
                             // it. Sub-second ticks are dropped so the stamp matches the whole-second
                             // precision of If-Modified-Since; "12:00:05.7" becomes "12:00:05".
-                            packContent.LastModifiedUtc = HandlerHelper.GetPackageLastModifiedUtc(di);
-                            HandlerHelper.WriteContent(context, packContent, HandlerHelper.GetCompressionMode(request),
-                                package.Type == PackageType.Style ? Mime_CSS : Mime_JS, trGz);
+                            packageContent.LastModifiedUtc = HandlerHelper.GetPackageLastModifiedUtc(di);
+                            HandlerHelper.WriteContent(context, packageContent, HandlerHelper.GetCompressionMode(request),
+                                package.Type == PackageType.Style ? Mime_CSS : Mime_JS, isVersioned);
                         }
                     }
                     else {
@@ -70,18 +70,18 @@ namespace Fenlano.Mscd {
                 else {
                     if (File.Exists(path)) {
                         var fi = new FileInfo(path);
-                        var lmUtc = new DateTime(
+                        var lastModifiedUtc = new DateTime(
                             fi.LastWriteTimeUtc.Ticks - (fi.LastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond), fi.LastWriteTimeUtc.Kind);
-                        if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, lmUtc, trGz)) {
-                            var extr = fi.Extension.ToUpperInvariant();
-                            if (HandlerHelper.IsKnownFile(extr)) {
-                                var resType = HandlerHelper.GetCompressionFromExtension(context.Request, extr);
-                                var resContent = HandlerHelper.GetResourceContent(context, cacheKey, path, resType, lmUtc);
-                                HandlerHelper.WriteContent(context, resContent, resType, MimeMapping.GetMimeMapping(path), trGz);
+                        if (!HandlerHelper.ResponseModifiedSince(context.Response, ifModSince, lastModifiedUtc, isVersioned)) {
+                            var extension = fi.Extension.ToUpperInvariant();
+                            if (HandlerHelper.IsKnownFile(extension)) {
+                                var compressionType = HandlerHelper.GetCompressionFromExtension(context.Request, extension);
+                                var resourceContent = HandlerHelper.GetResourceContent(context, cacheKey, path, compressionType, lastModifiedUtc);
+                                HandlerHelper.WriteContent(context, resourceContent, compressionType, MimeMapping.GetMimeMapping(path), isVersioned);
                             }
                             else {
                                 HandlerHelper.ProduceResponseHeader(context.Response, Convert.ToInt32(fi.Length), ResponseCompressionType.None,
-                                    lmUtc, MimeMapping.GetMimeMapping(path), trGz);
+                                    lastModifiedUtc, MimeMapping.GetMimeMapping(path), isVersioned);
                                 // Unknown types are streamed as-is, uncompressed and uncached,
                                 // with the length taken from the file size.
                                 response.TransmitFile(path);
