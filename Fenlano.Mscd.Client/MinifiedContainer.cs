@@ -4,7 +4,6 @@ using System.Text;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Fenlano.Mscd.Client;
 
 namespace Fenlano.Mscd.Client
 {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Fenlano.Mscd.Client;
 
 namespace Fenlano.Mscd.Client
 {

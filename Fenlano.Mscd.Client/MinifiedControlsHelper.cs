@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
-using Fenlano.Mscd.Client;
 
 namespace Fenlano.Mscd.Client
 {
@@ -79,7 +78,7 @@ internal class MinifiedControlsHelper
         // Splitting on Environment.NewLine only breaks lines that use the server's own line
         // ending; text with other endings stays as one line.
         String[] bodyLines = body.Split (new [] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-        StringBuilder sbx = new StringBuilder(body.Length);
+        StringBuilder sb = new StringBuilder(body.Length);
 
         foreach (var line in bodyLines)
         {
@@ -89,12 +88,12 @@ internal class MinifiedControlsHelper
             // the next line into it.
             if (trimLine.Length > 0 && !trimLine.StartsWith("//"))
             {
-                sbx.AppendLine(trimLine.Trim());
+                sb.AppendLine(trimLine.Trim());
             }
         }
         // Block comments can span several lines, which is why the Singleline option lets "." match
         // newlines.
-        body = stripJavaScriptComments.Replace (sbx.ToString(), "");
+        body = stripJavaScriptComments.Replace (sb.ToString(), "");
 	    // /* comment */ (not contents)
 	    // uses RegexOptions.Singleline
 	    body = Regex.Replace(body, @"/\*.*?\*/", string.Empty, RegexOptions.Compiled | RegexOptions.Singleline);

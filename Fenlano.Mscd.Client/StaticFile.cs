@@ -185,10 +185,10 @@ namespace Fenlano.Mscd.Client
                         }
 
                         String fileExtension = Path.GetExtension(src);
-                        String oldFileVersion = "_v" + fileVersion + fileExtension;
+                        String versionedExtension = "_v" + fileVersion + fileExtension;
                         // "a/b.png" with version "1f" becomes "a/b_v1f.png": the extension is
                         // swapped for "_v1f.png", then the extra dot is dropped.
-                        String fileName = Path.ChangeExtension(src, oldFileVersion).Replace("._v", "_v");
+                        String fileName = Path.ChangeExtension(src, versionedExtension).Replace("._v", "_v");
                         src = HrefDry(fileName);
 
                         break;
@@ -221,7 +221,7 @@ namespace Fenlano.Mscd.Client
                             fileVersion = version;
                         }
 
-                        src = HrefDry("styles/" + src + "_v" + fileVersion + ".css"); ;
+                        src = HrefDry("styles/" + src + "_v" + fileVersion + ".css");
 
                         break;
                 }
@@ -269,9 +269,9 @@ namespace Fenlano.Mscd.Client
             return fileVersion;
         }
 
-        private static String CalculatePhysicalDirectoryHash(String key, String searchPattern, out String resource) 
+        private static String CalculatePhysicalDirectoryHash(String directory, String searchPattern, out String resource) 
         {
-            resource = Path.Combine(GetResourcesDirectory(), key);
+            resource = Path.Combine(GetResourcesDirectory(), directory);
             String fileVersion = String.Empty;
             
             try
