@@ -6,8 +6,7 @@ namespace Fenlano.Mscd.Tests {
   using Xunit;
 
   /// <summary>
-  /// The client library on the example page, whose addresses the static site answers (jobs C1
-  /// to C6).
+  /// The client library on the example page, whose addresses the static site answers.
   /// </summary>
   public class PageSiteTests : IClassFixture<Sites> {
     private readonly Sites sites;

@@ -5,7 +5,7 @@ namespace Fenlano.Mscd.Tests {
   using Xunit;
 
   /// <summary>
-  /// The handler on the example static content site (jobs H1 to H5).
+  /// The handler on the example static content site.
   /// </summary>
   public class StaticSiteTests : IClassFixture<Sites> {
     private readonly Sites sites;
